@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -421,10 +420,10 @@ namespace Godswood
             
             //find the indices the camera is on.
             int xIndex = (int)Math.Floor(camPos.X) + 128;
-            int zIndex = (int)Math.Floor(camPos.Z) + 128;
+            int zIndex = 127 - (int)Math.Floor(camPos.Z);
 
             int xIndex2 = (int)Math.Floor(camPos.X) + 1 + 128;
-            int zIndex2 = (int)Math.Floor(camPos.Z) + 1 + 128;
+            int zIndex2 = 128 - (int)Math.Floor(camPos.Z);
 
             // Heights are scaled by 2.5, as in the terrain vertices, so a normalized height of 30
             // is 75 units here.
