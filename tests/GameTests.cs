@@ -249,17 +249,26 @@ namespace Godswood.Tests
             });
         }
 
-        [Fact]
-        public void TreePlaysItsClipAndStandsStillWhileSpaceIsHeld()
+        /// <summary>
+        /// The bones handed to a model's effect in each frame, with the key pressed at frame 50.
+        /// </summary>
+        static List<Matrix[]> PosesOf(string modelName, Keys key)
         {
             List<Matrix[]> poses = new List<Matrix[]>();
             Play(100, (game, frame) =>
             {
                 if (frame > 0)
-                    poses.Add(game.Content.Load<Model>("tree").Meshes[0].Effects[0].Parameters["Bones"].GetValueMatrixArray(2));
+                    poses.Add(game.Content.Load<Model>(modelName).Meshes[0].Effects[0].Parameters["Bones"].GetValueMatrixArray(2));
                 if (frame == 50)
-                    Keyboard.Press(Keys.Space);
+                    Keyboard.Press(key);
             });
+            return poses;
+        }
+
+        [Fact]
+        public void TreePlaysItsClipAndStandsStillWhileSpaceIsHeld()
+        {
+            List<Matrix[]> poses = PosesOf("tree", Keys.Space);
             // Keyframes 0.5 s apart, played at double speed, change the pose every 15 frames.
             Assert.InRange(Changes(poses.GetRange(0, 48)), 3, 4);
             Assert.Equal(0, Changes(poses.GetRange(51, 48)));
@@ -268,16 +277,9 @@ namespace Godswood.Tests
         [Fact]
         public void BushIsPosedAtLoadAndMovesOnlyWhileItSnows()
         {
-            List<Matrix[]> poses = new List<Matrix[]>();
-            Play(100, (game, frame) =>
-            {
-                if (frame > 0)
-                    poses.Add(game.Content.Load<Model>("tree_f").Meshes[0].Effects[0].Parameters["Bones"].GetValueMatrixArray(2));
-                if (frame == 40)
-                    Keyboard.Press(Keys.S);
-            });
-            Assert.Equal(0, Changes(poses.GetRange(0, 40)));
-            Assert.Equal(1, Changes(poses.GetRange(40, 59)));
+            List<Matrix[]> poses = PosesOf("tree_f", Keys.S);
+            Assert.Equal(0, Changes(poses.GetRange(0, 50)));
+            Assert.Equal(1, Changes(poses.GetRange(50, 49)));
         }
 
         [Fact]
