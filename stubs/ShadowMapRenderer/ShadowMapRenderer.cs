@@ -1,6 +1,7 @@
 // Plain stand-in for the ShadowMapRenderer library, a renderer, written from its callers: it draws
 // the casters into its square shadow map as the light sees them, then the casters and receivers
 // as the camera sees them, on the XNA stand-in, which rasterizes nothing.
+using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -12,30 +13,20 @@ namespace ShadowMapRenderer
     /// </summary>
     public class ShadowCasterObject
     {
-        internal readonly VertexDeclaration VertexDeclaration;
-        internal readonly VertexBuffer VertexBuffer;
-        internal readonly int StreamOffset;
-        internal readonly int VertexStride;
-        internal readonly IndexBuffer IndexBuffer;
-        internal readonly int BaseVertex;
-        internal readonly int NumVertices;
-        internal readonly int StartIndex;
-        internal readonly int PrimitiveCount;
+        internal readonly Action<GraphicsDevice> DrawBuffers;
         internal readonly Model Model;
         public bool isCaster = true;
 
         public ShadowCasterObject(VertexDeclaration vertexDeclaration, VertexBuffer vertexBuffer, int streamOffset, int vertexStride,
             IndexBuffer indexBuffer, int baseVertex, int numVertices, int startIndex, int primitiveCount, Matrix world)
         {
-            VertexDeclaration = vertexDeclaration;
-            VertexBuffer = vertexBuffer;
-            StreamOffset = streamOffset;
-            VertexStride = vertexStride;
-            IndexBuffer = indexBuffer;
-            BaseVertex = baseVertex;
-            NumVertices = numVertices;
-            StartIndex = startIndex;
-            PrimitiveCount = primitiveCount;
+            DrawBuffers = device =>
+            {
+                device.VertexDeclaration = vertexDeclaration;
+                device.Vertices[0].SetSource(vertexBuffer, streamOffset, vertexStride);
+                device.Indices = indexBuffer;
+                device.DrawIndexedPrimitives(PrimitiveType.TriangleList, baseVertex, 0, numVertices, startIndex, primitiveCount);
+            };
             World = world;
         }
 
@@ -136,10 +127,7 @@ namespace ShadowMapRenderer
             foreach (EffectPass pass in effect.CurrentTechnique.Passes)
             {
                 pass.Begin();
-                device.VertexDeclaration = caster.VertexDeclaration;
-                device.Vertices[0].SetSource(caster.VertexBuffer, caster.StreamOffset, caster.VertexStride);
-                device.Indices = caster.IndexBuffer;
-                device.DrawIndexedPrimitives(PrimitiveType.TriangleList, caster.BaseVertex, 0, caster.NumVertices, caster.StartIndex, caster.PrimitiveCount);
+                caster.DrawBuffers(device);
                 pass.End();
             }
             effect.End();
