@@ -87,6 +87,11 @@ namespace Microsoft.Xna.Framework.Content
             return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, RootDirectory, assetName);
         }
 
+        Effect ReadEffect(GraphicsDevice device, string assetName)
+        {
+            return new Effect(device, File.ReadAllText(PathOf(assetName) + ".fx"));
+        }
+
         object Read(Type type, string assetName)
         {
             GraphicsDevice device = game.GraphicsDevice;
@@ -94,7 +99,7 @@ namespace Microsoft.Xna.Framework.Content
             if (type == typeof(Texture2D))
                 return new Texture2D(path + ".png");
             if (type == typeof(Effect))
-                return new Effect(device, File.ReadAllText(path + ".fx"));
+                return ReadEffect(device, assetName);
             if (type == typeof(SpriteFont))
             {
                 XElement font = XDocument.Load(path + ".spritefont").Descendants("Asset").Single();
@@ -115,7 +120,7 @@ namespace Microsoft.Xna.Framework.Content
                 if (words[0] == "mesh")
                 {
                     // Each model gets effects of its own, as XNA's built models do.
-                    Effect effect = words[2] == "BasicEffect" ? new BasicEffect(device, null) : new Effect(device, File.ReadAllText(PathOf(words[2]) + ".fx"));
+                    Effect effect = words[2] == "BasicEffect" ? new BasicEffect(device, null) : ReadEffect(device, words[2]);
                     model.Meshes.Add(mesh = new ModelMesh(device, words[1], effect));
                 }
                 else if (words[0] == "v")
