@@ -132,7 +132,7 @@ namespace SkinnedModel
         protected override object Read(ContentReader input, object existingInstance)
         {
             List<Matrix> bindPose = new List<Matrix>();
-            List<Matrix> inverseBindPose = new List<Matrix>();
+            List<Matrix> worldBindPose = new List<Matrix>();
             List<int> parents = new List<int>();
             Dictionary<string, TimeSpan> durations = new Dictionary<string, TimeSpan>();
             Dictionary<string, List<Keyframe>> keyframes = new Dictionary<string, List<Keyframe>>();
@@ -144,9 +144,8 @@ namespace SkinnedModel
                 {
                     int parent = int.Parse(words[1]);
                     Matrix bone = Matrix.CreateTranslation(Parse(words[2]), Parse(words[3]), Parse(words[4]));
-                    Matrix world = parent < 0 ? bone : bone * Matrix.Invert(inverseBindPose[parent]);
                     bindPose.Add(bone);
-                    inverseBindPose.Add(Matrix.Invert(world));
+                    worldBindPose.Add(parent < 0 ? bone : bone * worldBindPose[parent]);
                     parents.Add(parent);
                 }
                 else if (words[0] == "clip")
@@ -162,7 +161,7 @@ namespace SkinnedModel
                 }
             }
             Dictionary<string, AnimationClip> clips = durations.ToDictionary(duration => duration.Key, duration => new AnimationClip(duration.Value, keyframes[duration.Key]));
-            return new SkinningData(clips, bindPose.ToArray(), inverseBindPose.ToArray(), parents.ToArray());
+            return new SkinningData(clips, bindPose.ToArray(), worldBindPose.Select(Matrix.Invert).ToArray(), parents.ToArray());
         }
 
         static float Parse(string value)
