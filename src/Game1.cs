@@ -35,6 +35,7 @@ namespace Godswood
         Effect effect;
         VertexBuffer terrainVertexBuffer;
         IndexBuffer terrainIndexBuffer;
+        VertexDeclaration terrainVertexDeclaration;
         Texture2D heightMap;
         int WIDTH;
         int HEIGHT;
@@ -49,6 +50,7 @@ namespace Godswood
         Texture2D reflectionMap;
 
         VertexPositionTexture[] waterVertices;
+        VertexDeclaration waterVertexDeclaration;
         Texture2D waterBumpMap;
 
         float totalElapsedTime = 0;
@@ -127,6 +129,7 @@ namespace Godswood
             waterVertices[3] = new VertexPositionTexture(new Vector3(0, 5, 0), new Vector2(0, 1));
             waterVertices[5] = new VertexPositionTexture(new Vector3(WIDTH, 5, 0), new Vector2(1, 1));
             waterVertices[4] = new VertexPositionTexture(new Vector3(WIDTH, 5, HEIGHT), new Vector2(1, 0));
+            waterVertexDeclaration = new VertexDeclaration(device, VertexPositionTexture.VertexElements);
         }
 
         void LoadSkyDome()
@@ -330,9 +333,11 @@ namespace Godswood
                 }
             }
 
+            terrainVertexBuffer.Dispose();
             terrainVertexBuffer = new VertexBuffer(
                 device, VertexMultitextured.SizeInBytes * WIDTH * HEIGHT, BufferUsage.WriteOnly);
             terrainVertexBuffer.SetData(terrainVertices);
+            terrainVertexDeclaration = new VertexDeclaration(device, VertexMultitextured.VertexElements);
         }
 
         void SetUpTerrainterrainIndices()
@@ -493,7 +498,7 @@ namespace Godswood
                 pass.Begin();
                 device.Vertices[0].SetSource(terrainVertexBuffer, 0, VertexMultitextured.SizeInBytes);
                 device.Indices = terrainIndexBuffer;
-                device.VertexDeclaration = new VertexDeclaration(device, VertexMultitextured.VertexElements);
+                device.VertexDeclaration = terrainVertexDeclaration;
                 device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, WIDTH * HEIGHT, 0, (WIDTH - 1) * (HEIGHT - 1) * 2);
                 pass.End();
             }
@@ -653,7 +658,7 @@ namespace Godswood
             foreach (EffectPass pass in effect.CurrentTechnique.Passes)
             {
                 pass.Begin();
-                GraphicsDevice.VertexDeclaration = new VertexDeclaration(device, VertexPositionTexture.VertexElements);
+                GraphicsDevice.VertexDeclaration = waterVertexDeclaration;
                 GraphicsDevice.DrawUserPrimitives<VertexPositionTexture>(PrimitiveType.TriangleList, waterVertices, 0, 2);
                 pass.End();
             }

@@ -236,12 +236,17 @@ namespace Godswood.Tests
         [Fact]
         public void WaterIsDrawnWithTheMapsRenderedThisFrameWithTheirClipPlanes()
         {
+            List<VertexDeclaration> firstDeclarations = null;
             Play(6, (game, frame) =>
             {
                 if (frame < 3)
                     return;
                 Camera camera = CameraOf(game);
                 List<DrawCall> draws = game.GraphicsDevice.DrawCalls;
+                // The scene and the water draw with the same declarations each frame, not new ones.
+                List<VertexDeclaration> declarations = draws.Select(draw => draw.VertexDeclaration).Where(declaration => !declaration.IsDisposed).Distinct().ToList();
+                firstDeclarations = firstDeclarations ?? declarations;
+                Assert.Equal(firstDeclarations, declarations);
                 DrawCall water = draws.Single(draw => draw.Technique == "Water");
                 List<DrawCall> before = draws.GetRange(0, draws.IndexOf(water));
                 AssertDrawnWithClipPlane(before, water.Effect.Parameters["xRefractionMap"].GetValueTexture2D(), new Vector4(new Vector3(0, -1, 0), 6), camera.View * camera.Projection);

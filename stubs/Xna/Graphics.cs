@@ -67,6 +67,7 @@ namespace Microsoft.Xna.Framework.Graphics
         public FillMode FillMode;
         /// <summary>Clip plane 0 while it is enabled.</summary>
         public Plane? ClipPlane;
+        public VertexDeclaration VertexDeclaration;
     }
 
     public class RenderState
@@ -176,7 +177,8 @@ namespace Microsoft.Xna.Framework.Graphics
                 PrimitiveType = primitiveType,
                 PrimitiveCount = primitiveCount,
                 FillMode = RenderState.FillMode,
-                ClipPlane = ClipPlanes[0].IsEnabled ? ClipPlanes[0].Plane : (Plane?)null
+                ClipPlane = ClipPlanes[0].IsEnabled ? ClipPlanes[0].Plane : (Plane?)null,
+                VertexDeclaration = VertexDeclaration
             });
         }
 
@@ -212,7 +214,12 @@ namespace Microsoft.Xna.Framework.Graphics
             Array.Copy(this.data, data, data.Length);
         }
 
-        public virtual void Dispose() { }
+        public bool IsDisposed { get; private set; }
+
+        public virtual void Dispose()
+        {
+            IsDisposed = true;
+        }
     }
 
     public class VertexBuffer : GraphicsResource
