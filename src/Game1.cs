@@ -222,7 +222,7 @@ namespace Godswood
                 Matrix.CreateTranslation(-128, -128, -2)
                 * Matrix.CreateRotationX(-MathHelper.PiOver2);
             landShadow = new ShadowCasterObject(
-                new VertexDeclaration(device, VertexMultitextured.VertexElements), terrainVertexBuffer,
+                terrainVertexDeclaration, terrainVertexBuffer,
                 0, VertexMultitextured.SizeInBytes,
                 terrainIndexBuffer, 0, WIDTH * HEIGHT, 0, (WIDTH - 1) * (HEIGHT - 1) * 2,
                 landWorld);
