@@ -157,8 +157,8 @@ namespace Godswood
             // Sets WIDTH and HEIGHT, which every setup call after it relies on.
             LoadHeightData();
             LoadSkyDome();
-            SetUpTerrainterrainVertices();
-            SetUpTerrainterrainIndices();
+            SetUpTerrainVertices();
+            SetUpTerrainIndices();
             SetUpSnowVertices();
             SetUpWaterVertices();
 
@@ -273,7 +273,7 @@ namespace Godswood
             randomTexture.SetData(randomValues);
         }
 
-        void SetUpTerrainterrainVertices()
+        void SetUpTerrainVertices()
         {
             VertexMultitextured[] terrainVertices = new VertexMultitextured[WIDTH * HEIGHT];
 
@@ -340,7 +340,7 @@ namespace Godswood
             terrainVertexDeclaration = new VertexDeclaration(device, VertexMultitextured.VertexElements);
         }
 
-        void SetUpTerrainterrainIndices()
+        void SetUpTerrainIndices()
         {
             // Six indices per cell, forming two triangles that share the diagonal from (x, y) to
             // (x+1, y+1).
