@@ -802,8 +802,7 @@ namespace Godswood
                 GraphicsDevice.RenderState.DestinationBlend = Blend.One;
         
                 // Draw as a list of points
-                VertexDeclaration vd = new VertexDeclaration(GraphicsDevice, VertexPositionColor.VertexElements);
-                try
+                using (VertexDeclaration vd = new VertexDeclaration(GraphicsDevice, VertexPositionColor.VertexElements))
                 {
                     GraphicsDevice.VertexDeclaration = vd;
                     renderParticleEffect.Begin();
@@ -812,11 +811,6 @@ namespace Godswood
                     GraphicsDevice.DrawPrimitives(PrimitiveType.PointList, 0, particleCount * particleCount);
                     renderParticleEffect.CurrentTechnique.Passes[0].End();
                     renderParticleEffect.End();
-                }
-                finally
-                {
-                    if (vd != null)
-                        vd.Dispose();
                 }
 
                 // Reset renderstate.
