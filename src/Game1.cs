@@ -199,8 +199,8 @@ namespace Godswood
                 Matrix.Identity);
 
             // Same size as the back buffer set in SetUpXNADevice.
-            refractionRenderTarg = new RenderTarget2D(GraphicsDevice, 1024, 768, 1, SurfaceFormat.Color);
-            reflectionRenderTarg = new RenderTarget2D(GraphicsDevice, 1024, 768, 1, SurfaceFormat.Color);
+            refractionRenderTarg = new RenderTarget2D(GraphicsDevice, graphics.PreferredBackBufferWidth, graphics.PreferredBackBufferHeight, 1, SurfaceFormat.Color);
+            reflectionRenderTarg = new RenderTarget2D(GraphicsDevice, graphics.PreferredBackBufferWidth, graphics.PreferredBackBufferHeight, 1, SurfaceFormat.Color);
 
             shadow.LoadContent();
             // These transforms must match the ones used for the tree and bush in DrawScene, or the
