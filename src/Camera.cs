@@ -129,10 +129,10 @@ namespace Godswood
             Vector3 reflectionTargetPos = new Vector3(cameraFinalTarget.X, targetHeight, cameraFinalTarget.Z);
 
             Vector3 camDirection = reflectionTargetPos - reflectioncameraPosition;
-            Vector3 upVector = (Vector3.Transform(new Vector3(1, 0, 0), cameraRotation));
+            Vector3 leftVector = Vector3.Transform(new Vector3(1, 0, 0), cameraRotation);
             // Cross of the camera's rotated X axis with the mirrored direction gives the reflected
             // up vector; swapping the operands flips it and turns the reflection upside down.
-            Vector3 otherup = Vector3.Cross(upVector, camDirection);
+            Vector3 otherup = Vector3.Cross(leftVector, camDirection);
 
             reflectionViewMatrix = Matrix.CreateLookAt(reflectioncameraPosition, reflectionTargetPos, otherup);
 
