@@ -74,7 +74,7 @@ namespace Godswood
         Effect physicsEffect;
         bool isPhysicsReset;
 
-        Model currentModel;
+        Model treeModel;
         Model bushModel;
         AnimationPlayer animationPlayer;
         AnimationPlayer bushAnimationPlayer;
@@ -169,9 +169,9 @@ namespace Godswood
             waterBumpMap = Content.Load<Texture2D>("waterbump");
 
             spriteFont = Content.Load<SpriteFont>("SimpleFont");
-            currentModel = Content.Load<Model>("tree");
+            treeModel = Content.Load<Model>("tree");
             // Look up our custom skinning information.
-            SkinningData skinningData = currentModel.Tag as SkinningData;
+            SkinningData skinningData = treeModel.Tag as SkinningData;
 
             animationPlayer = new AnimationPlayer(skinningData);
 
@@ -206,7 +206,7 @@ namespace Godswood
             // These transforms must match the ones used for the tree and bush in DrawScene, or the
             // shadows will not line up with the drawn models.
             shadow.AddShadowCaster(
-                currentModel,
+                treeModel,
                 Matrix.CreateScale(0.05f)
                     * Matrix.CreateRotationY(MathHelper.Pi)
                     * Matrix.CreateTranslation(new Vector3(-5f, 8f, 45f))
@@ -508,7 +508,7 @@ namespace Godswood
             Matrix[] bones = animationPlayer.GetSkinTransforms();
 
             // Render the skinned mesh.
-            foreach (ModelMesh mesh in currentModel.Meshes)
+            foreach (ModelMesh mesh in treeModel.Meshes)
             {
                 foreach (Effect effect in mesh.Effects)
                 {
